@@ -78,10 +78,12 @@ namespace Parabak
 							case "c" :
 								createSampleConfig = true;
 								break;
+							case "configPath" :
 							case "path" :
 							case "p" :
 								configDbPath = value;
 								break;
+							case "runSession" :
 							case "session" :
 							case "s" :
 								sessionIdToRun = value;
