@@ -65,6 +65,12 @@ namespace Modules
 		{
 			switch (ModuleType)
 			{
+				case "DirectoryReader" :
+					return new DirectoryReader (Id, Arguments);
+				case "GZipCompressor" :
+					return new GZipCompressor (Id, Arguments);
+				case "DirectoryWriter" :
+					return new DirectoryWriter (Id, Arguments);
 				default :
 					throw new UserInputException ("unknown module type: '{0}'", ModuleType);
 			}
