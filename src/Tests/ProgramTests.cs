@@ -68,8 +68,9 @@ namespace Tests
 		[Fact]
 		public void SampleConfigurationIsCreatedAndListed ()
 		{
-			Assert.Equal ("", Run ("--createSampleConfig", "--configPath=my.parabak"));
-			Assert.Contains ("- 'session1': backs up the folder 'data'", Run ("-l", "-p=my.parabak"));
+			Assert.Equal ("", Run ("--createSampleConfig", "--configPath=my config.parabak"));
+			Assert.True (File.Exists (Path.Combine (folder, "my config.parabak")));
+			Assert.Contains ("- 'session1': backs up the folder 'data'", Run ("-l", "-p=my config.parabak"));
 		}
 
 

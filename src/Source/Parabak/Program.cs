@@ -384,6 +384,6 @@ For more information, please visit http://backup-project.example
 		private static bool listSessions = false;
 		private static string sessionIdToRun = null;
 		
-		private static Regex argumentParser = new Regex (@"^--?(?<name>[^=]+)(=(?<value>[^\s]+))?$");
+		private static Regex argumentParser = new Regex (@"^--?(?<name>[^=]+)(=(?<value>.+))?$");
 	}
 }
