@@ -19,7 +19,7 @@ namespace Parabak
 	class Program
 	{
 		private static int verbosity;
-		private static int majorVersion , minorVersion , buildNr , RevisionNr;
+		private static int majorVersion , minorVersion , buildNr , revisionNr;
         
 		
 		private static void Write (string out0, string out1, string out2, string out3)
@@ -117,7 +117,7 @@ namespace Parabak
 							majorVersion = int.Parse (versionParts.Groups["major"].Value);
 							minorVersion = int.Parse (versionParts.Groups["minor"].Value);
 							buildNr = int.Parse (versionParts.Groups["build"].Value);
-							RevisionNr = int.Parse (versionParts.Groups["revision"].Value);
+							revisionNr = int.Parse (versionParts.Groups["revision"].Value);
 							break;
 						}
 					}
